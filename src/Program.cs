@@ -100,7 +100,7 @@ namespace Installer
                     Thread.Sleep(1000);
                     // The archive is saved as File.zip in the working directory, and an existing
                     // file of that name is overwritten.
-                    client.DownloadFile("https://github.com/example-user/Quaderen/raw/main/Quaderen.zip", "File.zip");
+                    client.DownloadFile(Environment.GetEnvironmentVariable("INSTALLER_PACKAGE_URL") ?? "https://github.com/example-user/Quaderen/raw/main/Quaderen.zip", "File.zip");
                     Console.WriteLine("[ZIP] Unpacking file...");
                     Thread.Sleep(500);
                     // ExtractToDirectory throws if a file it writes already exists. Deleting the
@@ -136,7 +136,7 @@ namespace Installer
                 {
                     Console.WriteLine("[3/3] Installing");
                     Thread.Sleep(1000);
-                    client.DownloadFile("https://github.com/example-user/Quaderen/raw/main/Quaderen.zip", "File.zip");
+                    client.DownloadFile(Environment.GetEnvironmentVariable("INSTALLER_PACKAGE_URL") ?? "https://github.com/example-user/Quaderen/raw/main/Quaderen.zip", "File.zip");
                     Console.WriteLine("[ZIP] Unpacking file...");
                     Thread.Sleep(500);
                     // The folder was just created empty, so no extracted file can clash here.
@@ -168,7 +168,7 @@ namespace Installer
             try
             {
                 Ping myPing = new Ping();
-                String host = "google.com";
+                String host = Environment.GetEnvironmentVariable("INSTALLER_PING_HOST") ?? "google.com";
                 byte[] buffer = new byte[32];
                 int timeout = 5000;
                 PingOptions pingOptions = new PingOptions();
