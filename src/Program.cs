@@ -14,6 +14,11 @@ namespace Installer
         {
             //Launch Screen
             Console.WriteLine("Press any key to start the bootstrapper");
+            // Waits for a key on a terminal; an answer piped in goes straight to the prompt.
+            if (!Console.IsInputRedirected)
+            {
+                Console.ReadKey();
+            }
             Console.Clear();
 
             Console.ForegroundColor = System.ConsoleColor.Blue;
@@ -92,15 +97,16 @@ namespace Installer
                 ConnectionTest();
                 if (ConnectionTest())
                 {
-                    // The old folder is deleted only after the connection check passes, so an
-                    // offline run leaves the existing install in place.
-                    Directory.Delete("Quaderen", true);
                     // [3/3] Download the files.
                     Console.WriteLine("[3/3] Sourcing Updates");
                     Thread.Sleep(1000);
                     // The archive is saved as File.zip in the working directory, and an existing
                     // file of that name is overwritten.
                     client.DownloadFile(Environment.GetEnvironmentVariable("INSTALLER_PACKAGE_URL") ?? "https://github.com/example-user/Quaderen/raw/main/Quaderen.zip", "File.zip");
+                    // The old folder is deleted only after the connection check passes and the
+                    // archive is downloaded, so an offline run or a failed download leaves the
+                    // existing install in place.
+                    Directory.Delete("Quaderen", true);
                     Console.WriteLine("[ZIP] Unpacking file...");
                     Thread.Sleep(500);
                     // ExtractToDirectory throws if a file it writes already exists. Deleting the
