@@ -40,10 +40,10 @@ namespace Installer
             Console.ForegroundColor = System.ConsoleColor.Red;
             Console.WriteLine("[/] Press N to Uninstall ");
             Console.ForegroundColor = System.ConsoleColor.Green;
-            string Q = Console.ReadLine();
+            string answer = Console.ReadLine();
             // Only an exact "Y" or "y" installs. Any other answer, including "yes", an empty line
             // or end of input (null), goes to the uninstall branch.
-            if (Q == "Y" || Q == "y") // Shows the installation process.
+            if (answer == "Y" || answer == "y") // Shows the installation process.
             {
                 InstallationProcess();
             }
